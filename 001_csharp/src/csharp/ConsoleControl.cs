@@ -1,0 +1,14 @@
+using System.Windows;
+using System.Windows.Controls;
+
+
+namespace Yarr.YarrPad
+{
+    public partial class ConsoleControl : UserControl 
+    {
+        public ConsoleControl()
+        {
+            InitializeComponent();
+        }
+    }
+}
