@@ -179,7 +179,7 @@ namespace Yarr.YarrPad
             {
                 leftParenCount = 0;
             }
-            int index = leftParenCount > count ? leftParenCount - 1 : count;
+            int index = leftParenCount > count ? leftParenCount : count;
             string textToCheck = lineText.Substring(index + 1);
             textToCheck = textToCheck.Trim();
             string[] members = Runtime.GetMemberNames(textToCheck, environment);
