@@ -18,7 +18,8 @@ namespace Yarr.YarrPad
         {
             WriteLine("> ", TextType.Prompt);
             promptEnd = CaretPosition.GetPositionAtOffset(0, LogicalDirection.Backward);
-            initialPromptEnd = promptEnd;
+            // Paren matching reads from the insertion position after initialPromptEnd: the first one typed.
+            initialPromptEnd = promptEnd.GetNextInsertionPosition(LogicalDirection.Backward);
         }
 
         // Evaluates the command with System.Console's output captured, then writes the output and the value or the error.
