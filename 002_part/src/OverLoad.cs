@@ -42,14 +42,12 @@ namespace OverLoad {
 
 		public static Over operator ++ (Over a) {
 			Console.WriteLine ("increment");
-			a.val++;
-			return a;
+			return new Over (a.val+1);
 		}
 
 		public static Over operator -- (Over a) {
 			Console.WriteLine ("decrement");
-			a.val--;
-			return a;
+			return new Over (a.val-1);
 		}
 		
 		public static bool operator < (Over a, Over b) {

@@ -15,6 +15,8 @@ namespace Yarr.Tests
             Runtime.EvalString("(defun fact (n) (if (< n 2) 1 (* n (fact (- n 1)))))", environment);
             Assert.Equal(120, Runtime.EvalString("(fact 5)", environment));
             Assert.Equal(1, Runtime.EvalString("(fact 1)", environment));
+            Assert.Equal(true, Runtime.EvalString("(< 1 2 3)", environment));
+            Assert.Equal(false, Runtime.EvalString("(< 2 1 3)", environment));
         }
 
         [Fact]
@@ -24,16 +26,21 @@ namespace Yarr.Tests
             TextWriter standardOutput = Console.Out;
             Console.SetOut(output);
             object sum;
+            OverLoad.Over counter = new OverLoad.Over(1);
+            OverLoad.Over before;
             try
             {
                 sum = Runtime.EvalString("(+ (new OverLoad.Over 2) (new OverLoad.Over 3))", environment);
+                before = counter++;
             }
             finally
             {
                 Console.SetOut(standardOutput);
             }
             Assert.Equal("5", sum.ToString());
-            Assert.Equal("addition", output.ToString().Trim());
+            Assert.Equal("addition" + System.Environment.NewLine + "increment", output.ToString().Trim());
+            Assert.Equal("1", before.ToString());
+            Assert.Equal("2", counter.ToString());
             Assert.Equal(10, Runtime.EvalString("(OverLoad.TestClass.GetX)", environment));
             Assert.Equal(7, Runtime.EvalString("(setq test (new OverLoad.TestClass 7)) (test.SetY 8) (- (test.theY) 1)", environment));
         }

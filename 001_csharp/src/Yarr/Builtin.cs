@@ -4,7 +4,7 @@ using System.Reflection;
 namespace Yarr
 {
     // The operators bound by Environment.MakeEnvironment, and new. Operators go through
-    // C# dynamic, so that .NET operator overloads apply.
+    // C# dynamic, so that .NET operator overloads apply. Comparisons hold for each neighbouring pair.
     public class Builtin
     {
         private string name;
@@ -26,6 +26,7 @@ namespace Yarr
             for (int i = 1; i < args.Length; i++)
             {
                 dynamic arg = args[i];
+                dynamic previous = args[i - 1];
                 switch (name)
                 {
                     case "+":
@@ -41,20 +42,24 @@ namespace Yarr
                         result = result / arg;
                         break;
                     case "<":
-                        result = result < arg;
+                        result = previous < arg;
                         break;
                     case ">":
-                        result = result > arg;
+                        result = previous > arg;
                         break;
                     case "<=":
-                        result = result <= arg;
+                        result = previous <= arg;
                         break;
                     case ">=":
-                        result = result >= arg;
+                        result = previous >= arg;
                         break;
                     default:
-                        result = result == arg;
+                        result = previous == arg;
                         break;
+                }
+                if (result is bool && !(bool)result)
+                {
+                    break;
                 }
             }
             return result;

@@ -124,7 +124,7 @@ namespace Yarr.YarrPad
 
         private void ToggleBreakpoint()
         {
-            if (breakPoints.Items.Count > 0)
+            if (breakPoints.SelectedIndex >= 0)
             {
                 Symbol symbol = Symbol.FromName(((string)breakPoints.Items[breakPoints.SelectedIndex]).Substring(10).Trim());
                 bool enabled;
@@ -158,6 +158,10 @@ namespace Yarr.YarrPad
 
         private void RemoveBreakpoint()
         {
+            if (breakPoints.SelectedIndex < 0)
+            {
+                return;
+            }
             Symbol symbol = Symbol.FromName(((string)breakPoints.Items[breakPoints.SelectedIndex]).Substring(10).Trim());
             object lispVal = topEnvironment[symbol];
             bool symbolFound;

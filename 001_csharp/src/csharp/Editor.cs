@@ -172,12 +172,12 @@ namespace Yarr.YarrPad
             int count = lineText.LastIndexOf(" ");
             if (count < 0)
             {
-                count = 0;
+                count = -1;
             }
             int leftParenCount = lineText.LastIndexOf("(");
             if (leftParenCount < 0)
             {
-                leftParenCount = 0;
+                leftParenCount = -1;
             }
             int index = leftParenCount > count ? leftParenCount : count;
             string textToCheck = lineText.Substring(index + 1);
