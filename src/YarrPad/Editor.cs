@@ -169,17 +169,9 @@ namespace Yarr.YarrPad
             memberFilter = string.Empty;
             TextRange range = new TextRange(CaretPosition.GetLineStartPosition(0), CaretPosition.GetPositionAtOffset(-1));
             string lineText = range.Text;
-            int count = lineText.LastIndexOf(" ");
-            if (count < 0)
-            {
-                count = -1;
-            }
-            int leftParenCount = lineText.LastIndexOf("(");
-            if (leftParenCount < 0)
-            {
-                leftParenCount = -1;
-            }
-            int index = leftParenCount > count ? leftParenCount : count;
+            int lastSpace = lineText.LastIndexOf(" ");
+            int lastLeftParen = lineText.LastIndexOf("(");
+            int index = lastLeftParen > lastSpace ? lastLeftParen : lastSpace;
             string textToCheck = lineText.Substring(index + 1);
             textToCheck = textToCheck.Trim();
             string[] members = Runtime.GetMemberNames(textToCheck, environment);
