@@ -52,22 +52,22 @@ namespace OverLoad {
 		
 		public static bool operator < (Over a, Over b) {
 			Console.WriteLine ("less-than");
-			return ((a.val < b.val));
+			return a.val < b.val;
 		}
 
 		public static bool operator <= (Over a, Over b) {
 			Console.WriteLine ("less-than-or-equal");
-			return ((a.val <= b.val));
+			return a.val <= b.val;
 		}
 
 		public static bool operator >= (Over a, Over b) {
 			Console.WriteLine ("greater-than-or-equal");
-			return ((a.val >= b.val));
+			return a.val >= b.val;
 		}
 
 		public static bool operator > (Over a, Over b) {
 			Console.WriteLine ("greater-than");
-			return ((a.val > b.val));
+			return a.val > b.val;
 		}
 
 		public static Over operator | (Over a, Over b) {
